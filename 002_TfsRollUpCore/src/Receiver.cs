@@ -1,0 +1,99 @@
+using System;
+using System.ServiceModel;
+
+namespace TfsRollUp.Core
+{
+	internal class Receiver : IDisposable
+	{
+		Manager _manager;
+		bool _operational;
+		internal Exception error;
+		ServiceHost _host;
+		bool _disposed;
+		Service _service;
+
+		Receiver()
+		{
+		}
+		internal Receiver(Service service)
+		{
+			_service = service;
+			_manager = new Manager(service);
+		}
+
+		internal bool ServiceOn()
+		{
+			// The pipe host is set up fresh on every call. If a call fails, the exception is kept
+			// in error and the method returns false.
+			return _operational = HostThisService();
+		}
+
+		internal void ServiceOff()
+		{
+			if (_host != null && _host.State != CommunicationState.Closed)
+			{
+				_host.Close();
+			}
+			_operational = false;
+		}
+
+		private bool HostThisService()
+		{
+			try
+			{
+				//create a uri to serve as the base addres
+				var baseAddress =
+				  new Uri("net.pipe://localhost/Alm.TfsRollUpPlugin");
+
+				//create the ServiceHost
+				_host = new ServiceHost(_manager, baseAddress);
+				// Named pipes only accept connections from the same machine, so the control
+				// channel is local.
+				_host.AddServiceEndpoint(typeof(IManager), new NetNamedPipeBinding(), "TfsRollUpPipe");
+
+				//open the host and start listening for messages
+				_host.Open();
+				_operational = true;
+			}
+			catch (Exception ex)
+			{
+				error = ex;
+				_operational = false;
+			}
+
+			return _operational;
+		}
+
+		// Dispose() calls Dispose(true)
+		public void Dispose()
+		{
+			Dispose(true);
+		}
+
+		~Receiver()
+		{
+			// Finalizer calls Dispose(false)
+			Dispose(false);
+		}
+
+		protected virtual void Dispose(bool disposing)
+		{
+			if (!_disposed)
+			{
+				if (_host != null)
+				{
+					((IDisposable)_host).Dispose();
+				}
+
+				// Disposing the receiver also disposes the Service it was given, so the caller
+				// must not use that Service afterwards.
+				_service.Dispose();
+				_disposed = true;
+				if (disposing)
+				{
+					GC.SuppressFinalize(this);
+				}
+			}
+		}
+	}
+}
