@@ -1,0 +1,113 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using TfsRollUp.Examples;
+using Xunit;
+
+namespace TfsRollUp.Tests
+{
+    /// <summary>
+    /// Every Service opens the same pipe name, so the tests that start one run one at a time.
+    /// </summary>
+    [CollectionDefinition("Service")]
+    public class ServiceCollection
+    {
+    }
+
+    [Collection("Service")]
+    public class RollUpTests
+    {
+        internal const string Work = "Microsoft.VSTS.Scheduling.RemainingWork";
+
+        /// <summary>
+        /// The shipped collection.txt: 1 (Feature) over 2 and 3 (Story), over 4, 5 and 6, 7 (Task),
+        /// item n with Work = n; then the given lines.
+        /// </summary>
+        internal static TfsHost Start(string name, string lines = "")
+        {
+            var host = new TfsHost(name);
+            host.Load(File.OpenText("collection.txt"));
+            host.Load(new StringReader(lines));
+            return host;
+        }
+
+        internal static object Total(TfsHost host, int id, string field = Work)
+        {
+            return host.Store.GetWorkItem(id).Fields["Alm.RollUp." + field].Value;
+        }
+
+        internal static void WaitUntil(Func<bool> condition)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), "the roll-up did not arrive");
+                Thread.Sleep(20);
+            }
+        }
+
+        /// <summary>
+        /// For a result that must not come: time enough for the background task to have saved it.
+        /// </summary>
+        internal static void Settle()
+        {
+            Thread.Sleep(1000);
+        }
+
+        [Fact]
+        public void ChangeOnALeafUpdatesEveryAncestor()
+        {
+            using (var host = Start("LeafChange"))
+            {
+                host.Execute("set 4 " + Work + " 10", Console.Out);
+
+                WaitUntil(() => Equals(Total(host, 1), 33.0));
+                Assert.Equal(15.0, Total(host, 2));
+                Assert.Equal(13.0, Total(host, 3));
+            }
+        }
+
+        [Fact]
+        public void AddedLinkBringsTheChildIntoItsNewParentsTotals()
+        {
+            using (var host = Start("AddedLink", "item 8 Task 0 " + Work + "=8"))
+            {
+                host.Execute("link 3 8", Console.Out);
+
+                WaitUntil(() => Equals(Total(host, 1), 35.0));
+                Assert.Equal(21.0, Total(host, 3));
+                Assert.Equal(9.0, Total(host, 2));
+            }
+        }
+
+        [Fact]
+        public void FilteredChangesAreNotRolledUp()
+        {
+            using (var host = Start("Filters", "field Bug " + Work + "\nfield Task Other\nitem 8 Bug 1 " + Work + "=8\nitem 9 Task 0 " + Work + "=9"))
+            {
+                host.Set(4, Work, "10", TfsHost.ServiceAccountSid);
+                host.Execute("set 9 " + Work + " 1", Console.Out);
+                host.Execute("set 8 " + Work + " 1", Console.Out);
+                host.Execute("set 5 Other 1", Console.Out);
+                Settle();
+
+                Assert.Null(Total(host, 1));
+                Assert.Null(Total(host, 2));
+            }
+        }
+
+        [Fact]
+        public void MetadataChangeMakesTheNextChangeUseANewlyEnabledField()
+        {
+            using (var host = Start("Metadata", "field Bug Effort\nfield Bug Alm.RollUp.Effort Total effort\nitem 8 Bug 0 Effort=1\nitem 9 Bug 8 Effort=2"))
+            {
+                host.Execute("set 9 Effort 3", Console.Out);
+                host.Execute("field Bug Alm.RollUp.Effort Total effort (Enabled)", Console.Out);
+                host.Execute("set 9 Effort 4", Console.Out);
+
+                WaitUntil(() => Equals(Total(host, 8, "Effort"), 4.0));
+            }
+        }
+    }
+}
