@@ -54,9 +54,8 @@ namespace TfsRollUp.Core
 				}
 				if (item.Fields.Contains(fieldName))
 				{
-					// The cast throws when the field is present but holds null or a non-double
-					// value.
-					var funcTime = (double)item.Fields[fieldName].Value;
+					// An empty value counts as 0; the cast throws only for a non-double value.
+					var funcTime = (double)(item.Fields[fieldName].Value ?? (double)0);
 					// The node is not used here; the constructor is expected to attach it to
 					// parentNode and to rootNode.AllNodes.
 					var childNode = new WorkItemNode(parentNode, children[i].TargetId, funcTime);

@@ -58,7 +58,8 @@ namespace TfsRollUp.Tests
         [Fact]
         public void ChangeOnALeafUpdatesEveryAncestor()
         {
-            using (var host = Start("LeafChange"))
+            // Task 8 has no value: it counts as 0 and does not stop the roll-up.
+            using (var host = Start("LeafChange", "item 8 Task 2"))
             {
                 host.Execute("set 4 " + Work + " 10", Console.Out);
 
