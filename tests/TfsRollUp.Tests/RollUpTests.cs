@@ -27,7 +27,10 @@ namespace TfsRollUp.Tests
         internal static TfsHost Start(string name, string lines = "")
         {
             var host = new TfsHost(name);
-            host.Load(File.OpenText("collection.txt"));
+            using (var reader = File.OpenText("collection.txt"))
+            {
+                host.Load(reader);
+            }
             host.Load(new StringReader(lines));
             return host;
         }
