@@ -54,7 +54,7 @@ namespace TfsRollUp.Examples
                 var words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 if (words.Length > 0 && words[0] == "field")
                 {
-                    Store.AddField(ProjectName, words[1], words[2], FieldType.Double, string.Join(" ", words.Skip(3)));
+                    AddField(words);
                 }
                 else if (words.Length > 0 && words[0] == "item")
                 {
@@ -87,7 +87,7 @@ namespace TfsRollUp.Examples
                         Link(int.Parse(words[1]), int.Parse(words[2]));
                         break;
                     case "field":
-                        Store.AddField(ProjectName, words[1], words[2], FieldType.Double, string.Join(" ", words.Skip(3)));
+                        AddField(words);
                         _host.PublishNotification(_user, new WorkItemMetadataChangedNotification());
                         break;
                     case "show":
@@ -102,6 +102,11 @@ namespace TfsRollUp.Examples
             {
                 output.WriteLine("error: {0}", exception.Message);
             }
+        }
+
+        private void AddField(string[] words)
+        {
+            Store.AddField(ProjectName, words[1], words[2], FieldType.Double, string.Join(" ", words.Skip(3)));
         }
 
         /// <summary>
