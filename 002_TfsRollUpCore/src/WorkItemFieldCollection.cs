@@ -74,8 +74,8 @@ namespace TfsRollUp.Core
 				return false;
 			}
 			// A field is enabled only if it is a double, has the prefix, and its help text
-			// contains "(Enabled)". A null HelpText throws here.
-			return fieldDefinition.FieldType == FieldType.Double && fieldDefinition.ReferenceName.StartsWith("Alm.RollUp.") && fieldDefinition.HelpText.Contains("(Enabled)");
+			// contains "(Enabled)". A field without help text is not enabled.
+			return fieldDefinition.FieldType == FieldType.Double && fieldDefinition.ReferenceName.StartsWith("Alm.RollUp.") && fieldDefinition.HelpText != null && fieldDefinition.HelpText.Contains("(Enabled)");
 		}
 
 		bool HasWorkItemType(string teamProjectName, string workItemTypeName)

@@ -85,7 +85,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
                     project = new Project(projectName);
                     _projects = _projects.Concat(new[] { project }).ToArray();
                 }
-                project.WorkItemType(workItemTypeName).AddField(new FieldDefinition(referenceName, fieldType, helpText ?? string.Empty));
+                project.WorkItemType(workItemTypeName).AddField(new FieldDefinition(referenceName, fieldType, helpText));
             }
         }
 

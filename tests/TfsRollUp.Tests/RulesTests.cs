@@ -40,6 +40,7 @@ namespace TfsRollUp.Tests
             store.AddField("Demo", "Task", "Effort", FieldType.Double, null);
             store.AddField("Demo", "Task", "Alm.RollUp.Effort", FieldType.Double, "Sum of the children (Enabled)");
             store.AddField("Demo", "Task", "Alm.RollUp.Size", FieldType.Double, "Sum of the children");
+            store.AddField("Demo", "Task", "Alm.RollUp.Points", FieldType.Double, null);
             store.AddField("Demo", "Task", "Alm.RollUp.Title", FieldType.String, "(Enabled)");
             store.AddField("Demo", "Task", "Work", FieldType.Double, "(Enabled)");
 
