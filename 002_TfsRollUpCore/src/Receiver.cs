@@ -59,6 +59,11 @@ namespace TfsRollUp.Core
 			{
 				error = ex;
 				_operational = false;
+				// A host whose Open failed is faulted; Close and Dispose throw on it, Abort does not.
+				if (_host != null)
+				{
+					_host.Abort();
+				}
 			}
 
 			return _operational;

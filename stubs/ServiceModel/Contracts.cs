@@ -30,7 +30,8 @@ namespace System.ServiceModel
     {
         Created,
         Opened,
-        Closed
+        Closed,
+        Faulted
     }
 
     public class NetNamedPipeBinding

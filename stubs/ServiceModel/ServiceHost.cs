@@ -33,7 +33,8 @@ namespace System.ServiceModel
         }
 
         /// <summary>
-        /// Fails in the caller when another host, in this process or another, has the name.
+        /// Fails in the caller when another host, in this process or another, has the name, and
+        /// leaves the host faulted: Close and Dispose then throw, Abort does not.
         /// </summary>
         public void Open()
         {
@@ -43,6 +44,7 @@ namespace System.ServiceModel
                 try
                 {
                     probe.Connect(0);
+                    State = CommunicationState.Faulted;
                     throw new InvalidOperationException(string.Format("The address {0} is already in use", _address));
                 }
                 catch (TimeoutException)
@@ -107,6 +109,15 @@ namespace System.ServiceModel
         }
 
         public void Close()
+        {
+            if (State == CommunicationState.Faulted)
+            {
+                throw new InvalidOperationException(string.Format("The host for {0} is faulted and cannot be closed", _address));
+            }
+            Abort();
+        }
+
+        public void Abort()
         {
             State = CommunicationState.Closed;
             if (_pipe != null)

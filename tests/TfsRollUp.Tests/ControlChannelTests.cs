@@ -80,6 +80,20 @@ namespace TfsRollUp.Tests
         }
 
         [Fact]
+        public void ASecondCollectionWithoutThePipeEndsCleanly()
+        {
+            using (var first = Start("First"))
+            {
+                first.Execute(Unchanged, Console.Out);
+                using (var second = Start("Second"))
+                {
+                    second.Execute(Unchanged, Console.Out);
+                }
+                Assert.Equal(1, new ManagerClient().MonitorWorkItem(1, true));
+            }
+        }
+
+        [Fact]
         public void ServiceStartReadsTheStoredSettingsBack()
         {
             using (var host = Start("ReadBack"))
