@@ -39,7 +39,7 @@ namespace TfsRollUp.Core
                     sb.AppendLine(string.Format(@"<Link Source=""{0}"" Target=""{1}"" />", wil.TargetId, wil.SourceId));
                 }
             }
-            var properties = string.Format("<Properties><Property Id=\"TSWA\" IsReference=\"True\" ReferenceTemplate=\"{0}\" /></Properties>", teamSystemWebAccessLink);
+            var properties = string.Format("<Properties><Property Id=\"TSWA\" IsReference=\"True\" ReferenceTemplate=\"{0}\" /></Properties>", System.Security.SecurityElement.Escape(teamSystemWebAccessLink));
             sb.AppendLine("</Links>"+properties+"</DirectedGraph>");
             return sb.ToString();
         }

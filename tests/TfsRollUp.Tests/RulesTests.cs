@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Xml.Linq;
 using Microsoft.TeamFoundation.Client;
 using Microsoft.TeamFoundation.Framework.Server;
@@ -31,6 +32,10 @@ namespace TfsRollUp.Tests
             Assert.Contains("<Link Source=\"5\" Target=\"1\" />", dgml);
             Assert.DoesNotContain("Source=\"1\" Target=\"0\"", dgml);
             Assert.Contains("ReferenceTemplate=\"http://localhost/edit?id={0}\"", dgml);
+
+            var linkWithTwoParameters = "http://localhost/edit?view=full&id={0}";
+            var property = XDocument.Parse(root.CalculationResult(links, linkWithTwoParameters)).Descendants().Single(p => p.Name.LocalName == "Property");
+            Assert.Equal(linkWithTwoParameters, property.Attribute("ReferenceTemplate").Value);
         }
 
         [Fact]
