@@ -85,17 +85,20 @@ namespace TfsRollUp.Core
 		{
 			if (!_disposed)
 			{
-				if (_host != null)
-				{
-					((IDisposable)_host).Dispose();
-				}
-
-				// Disposing the receiver also disposes the Service it was given, so the caller
-				// must not use that Service afterwards.
-				_service.Dispose();
+				// Set first, because disposing the Service disposes this receiver again.
 				_disposed = true;
+				// The finalizer leaves the host and the Service alone: they are managed objects,
+				// finalized already or still in use.
 				if (disposing)
 				{
+					if (_host != null)
+					{
+						((IDisposable)_host).Dispose();
+					}
+
+					// Disposing the receiver also disposes the Service it was given, so the caller
+					// must not use that Service afterwards.
+					_service.Dispose();
 					GC.SuppressFinalize(this);
 				}
 			}

@@ -233,18 +233,20 @@ namespace TfsRollUp.Core
         {
             if (!_disposed)
             {
-                if (_receiver != null)
-                {
-                    ((IDisposable)_receiver).Dispose();
-                    _receiver = null;
-                }
-                if (_store != null)
-                {
-                    _store.Dispose();
-                }
                 _disposed = true;
+                // The finalizer leaves the receiver and the store cache alone: they are managed
+                // objects, finalized already or still in use.
                 if (disposing)
                 {
+                    if (_receiver != null)
+                    {
+                        ((IDisposable)_receiver).Dispose();
+                        _receiver = null;
+                    }
+                    if (_store != null)
+                    {
+                        _store.Dispose();
+                    }
                     GC.SuppressFinalize(this);
                 }
             }

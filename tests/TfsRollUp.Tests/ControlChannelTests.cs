@@ -80,6 +80,19 @@ namespace TfsRollUp.Tests
         }
 
         [Fact]
+        public void DisposingARunningServiceClosesThePipe()
+        {
+            var client = new ManagerClient();
+            // Not shut down afterwards: ServiceEnd is for a running Service, not a disposed one.
+            var host = Start("Dispose");
+            host.Execute(Unchanged, Console.Out);
+
+            host.Host.SystemRequestContext.GetService<Service>().Dispose();
+
+            Assert.Throws<TimeoutException>(() => client.MonitorWorkItem(2, true));
+        }
+
+        [Fact]
         public void ASecondCollectionWithoutThePipeEndsCleanly()
         {
             using (var first = Start("First"))
