@@ -152,11 +152,12 @@ namespace TfsRollUp.Core
         /// </summary>
         internal WorkItemStore WorkItemStore(Uri uri)
         {
-            if (!_store.Value.ContainsKey(uri))
+            var stores = _store.Value;
+            if (!stores.ContainsKey(uri))
             {
-                _store.Value.Add(uri, new Store(uri));
+                stores.Add(uri, new Store(uri));
             }
-            return _store.Value[uri].WorkItemStore;
+            return stores[uri].WorkItemStore;
         }
 
         internal WorkItemStore WorkItemStore(TeamFoundationRequestContext requestContext)
@@ -167,11 +168,12 @@ namespace TfsRollUp.Core
 
         internal WorkItemFieldCollection FieldCollection(Uri uri)
         {
-            if (!_store.Value.ContainsKey(uri))
+            var stores = _store.Value;
+            if (!stores.ContainsKey(uri))
             {
-                _store.Value.Add(uri, new Store(uri));
+                stores.Add(uri, new Store(uri));
             }
-            return _store.Value[uri].WorkItemFieldCollection;
+            return stores[uri].WorkItemFieldCollection;
         }
 
         internal WorkItemFieldCollection FieldCollection(TeamFoundationRequestContext requestContext)
