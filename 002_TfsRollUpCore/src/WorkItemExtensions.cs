@@ -105,13 +105,13 @@ namespace TfsRollUp.Core
 
 			//Limit the number of dgml attachments
 			var dgmlAtt = workItemRoot.Attachments.Cast<Attachment>().Where(p => p.Extension.ToUpperInvariant() == ".DGML").ToList();
-			// When more than 10 diagram attachments exist, the last ones in the list are removed
-			// to bring the count down to 10. The new file is added afterwards, which leaves 11.
-			if (dgmlAtt.Count > 10)
+			// When 10 or more diagram attachments exist, the oldest ones, first in the list, are
+			// removed down to 9, so that with the new file added afterwards 10 remain.
+			if (dgmlAtt.Count >= 10)
 			{
-				for (int i = 0; i < dgmlAtt.Count - 10; i++)
+				for (int i = 0; i < dgmlAtt.Count - 9; i++)
 				{
-					workItemRoot.Attachments.Remove(dgmlAtt[dgmlAtt.Count - 1 - i]);
+					workItemRoot.Attachments.Remove(dgmlAtt[i]);
 				}
 			}
 
