@@ -184,10 +184,11 @@ namespace TfsRollUp.Core
 
         /// <summary>
         /// The store cache is dropped before the receiver is stopped, so calls arriving in between
-        /// would hit a null reference.
+        /// would hit a null reference. Completing the queue ends the consumer loop.
         /// </summary>
         public void ServiceEnd(TeamFoundationRequestContext systemRequestContext)
         {
+            WorkItemRootQueue.CompleteAdding();
             _store = null;
 
             _receiver.ServiceOff();
