@@ -124,7 +124,9 @@ namespace TfsRollUp.Core
                 {
                     TeamFoundationTrace.Error("{0}.ProcessWorkItem: BatchSave failed. {1} errors occurred. Starting recalculation", Constants.TfsRollUpPlugin, saveErrors.Length);
                     SendErrorsToTrace(saveErrors);
-                    // Try to recalculate once if some other process was updating any of the parents
+                    // Try to recalculate once if some other process was updating any of the parents,
+                    // the root included, so the root is read again
+                    workItem = store.GetWorkItem(workItemId);
                     calculatedTree = workItem.CalculateTree(fieldList, Settings);
                     // The second failure is only traced; there is no further retry, and the totals
                     // stay stale until the next qualifying change.

@@ -72,6 +72,65 @@ namespace TfsRollUp.Tests
             }
         }
 
+        /// <summary>
+        /// Runs the action once, on the first total that the calculation sets, before it saves.
+        /// </summary>
+        private sealed class BeforeTheSave : TraceListener
+        {
+            private Action _action;
+
+            internal BeforeTheSave(Action action)
+            {
+                _action = action;
+            }
+
+            public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string format, params object[] args)
+            {
+                var action = _action;
+                if (action != null && format.Contains("InternalCalculateTree: Field:"))
+                {
+                    _action = null;
+                    action();
+                }
+            }
+
+            public override void Write(string message)
+            {
+            }
+
+            public override void WriteLine(string message)
+            {
+            }
+        }
+
+        [Fact]
+        public void RetryAfterTheTopItemWasSavedMeanwhileSavesItsTotal()
+        {
+            using (var host = Start("Retry"))
+            {
+                // The top item is saved while its tree is calculated; its change event is left
+                // out, as the plug-in drops one that comes while the root is in processing.
+                var listener = new BeforeTheSave(() =>
+                {
+                    var root = host.Store.GetWorkItem(1);
+                    root.Fields[Work].Value = 1.5;
+                    host.Store.BatchSave(new[] { root });
+                });
+                Trace.Listeners.Add(listener);
+                try
+                {
+                    host.Execute("set 4 " + Work + " 10", Console.Out);
+
+                    WaitUntil(() => Equals(Total(host, 1), 33.0));
+                    Assert.Equal(1.5, host.Store.GetWorkItem(1).Fields[Work].Value);
+                }
+                finally
+                {
+                    Trace.Listeners.Remove(listener);
+                }
+            }
+        }
+
         [Fact]
         public void AddedLinkBringsTheChildIntoItsNewParentsTotals()
         {
