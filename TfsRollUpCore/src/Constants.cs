@@ -12,7 +12,7 @@ namespace TfsRollUp.Core
         /// <summary>
         /// Local-only named pipe address, so only callers on the same machine can reach it.
         /// </summary>
-        internal const string URI = "net.pipe://localhost/Alm.TfsRollUpPlugin";
+        internal const string URI = "net.pipe://localhost/" + TfsRollUpPlugin;
 
         internal enum EventIds
         {

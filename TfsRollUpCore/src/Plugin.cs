@@ -16,7 +16,7 @@ namespace TfsRollUp.Core
     {
         public string Name
         {
-            get { return "Alm.TfsRollUpPlugin"; }
+            get { return Constants.TfsRollUpPlugin; }
         }
 
         public SubscriberPriority Priority

@@ -43,13 +43,13 @@ namespace TfsRollUp.Core
 			{
 				//create a uri to serve as the base addres
 				var baseAddress =
-				  new Uri("net.pipe://localhost/Alm.TfsRollUpPlugin");
+				  new Uri(Constants.URI);
 
 				//create the ServiceHost
 				_host = new ServiceHost(_manager, baseAddress);
 				// Named pipes only accept connections from the same machine, so the control
 				// channel is local.
-				_host.AddServiceEndpoint(typeof(IManager), new NetNamedPipeBinding(), "TfsRollUpPipe");
+				_host.AddServiceEndpoint(typeof(IManager), new NetNamedPipeBinding(), Constants.DefaultPipeName);
 
 				//open the host and start listening for messages
 				_host.Open();

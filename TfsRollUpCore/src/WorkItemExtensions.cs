@@ -15,17 +15,17 @@ namespace TfsRollUp.Core
 			//Validation
 			if (workItemTree == null || workItemTree.Count == 0)
 			{
-				System.Diagnostics.Trace.TraceWarning("{0}.InternalCalculateTree: tree is empty", "Alm.TfsRollUpPlugin");
+				System.Diagnostics.Trace.TraceWarning("{0}.InternalCalculateTree: tree is empty", Constants.TfsRollUpPlugin);
 				return;
 			}
 			if (children == null || children.Length == 0)
 			{
-				System.Diagnostics.Trace.TraceWarning("{0}.InternalCalculateTree: children is empty", "Alm.TfsRollUpPlugin");
+				System.Diagnostics.Trace.TraceWarning("{0}.InternalCalculateTree: children is empty", Constants.TfsRollUpPlugin);
 				return;
 			}
 			if (string.IsNullOrWhiteSpace(fieldName))
 			{
-				System.Diagnostics.Trace.TraceWarning("{0}.InternalCalculateTree: fieldName is empty", "Alm.TfsRollUpPlugin");
+				System.Diagnostics.Trace.TraceWarning("{0}.InternalCalculateTree: fieldName is empty", Constants.TfsRollUpPlugin);
 				return;
 			}
 
@@ -41,7 +41,7 @@ namespace TfsRollUp.Core
 				var parentNode = rootNode.AllNodes[children[i].SourceId];
 				if (parentNode == null)
 				{
-					throw new ArgumentNullException(string.Format("{0}.CalculateTree:No parent found with id:{1}", "Alm.TfsRollUpPlugin", children[i].SourceId));
+					throw new ArgumentNullException(string.Format("{0}.CalculateTree:No parent found with id:{1}", Constants.TfsRollUpPlugin, children[i].SourceId));
 				}
 
 				// SingleOrDefault throws if the tree holds the same id twice.
@@ -49,7 +49,7 @@ namespace TfsRollUp.Core
 
 				if (item == null)
 				{
-					System.Diagnostics.Trace.TraceError("{0}.InternalCalculateTree: Workitem id:{1} not found in tree", "Alm.TfsRollUpPlugin", children[i].TargetId);
+					System.Diagnostics.Trace.TraceError("{0}.InternalCalculateTree: Workitem id:{1} not found in tree", Constants.TfsRollUpPlugin, children[i].TargetId);
 					continue;
 				}
 				if (item.Fields.Contains(fieldName))
@@ -62,7 +62,7 @@ namespace TfsRollUp.Core
 				}
 				else
 				{
-					System.Diagnostics.Trace.TraceInformation("{0}.InternalCalculateTree: Workitem id:{1} does not contain the field:'{2}'", "Alm.TfsRollUpPlugin", item.Id, fieldName);
+					System.Diagnostics.Trace.TraceInformation("{0}.InternalCalculateTree: Workitem id:{1} does not contain the field:'{2}'", Constants.TfsRollUpPlugin, item.Id, fieldName);
 					var childNode = new WorkItemNode(parentNode, children[i].TargetId, 0.0);
 				}
 
@@ -77,7 +77,7 @@ namespace TfsRollUp.Core
 
 			// Roll-up fields are named "Alm.RollUp." plus the source field name, e.g.
 			// "Alm.RollUp.Effort" holds the total of "Effort".
-			var updateFieldName = @"Alm.RollUp." + fieldName;
+			var updateFieldName = Constants.FieldNameTfsRollUpPrefix + fieldName;
 			foreach (var item in workItemTree)
 			{
 				if (item.Fields.Contains(updateFieldName))
@@ -88,7 +88,7 @@ namespace TfsRollUp.Core
 					// the item dirty and cause a save.
 					if (Math.Abs(oldValue - node.TotalUnitOfTimeChildren) > 0.01)
 					{
-						System.Diagnostics.Trace.TraceInformation("{0}.InternalCalculateTree: Field:{1} updated with value:{2} for WorkItem:{3}", "Alm.TfsRollUpPlugin", updateFieldName, node.TotalUnitOfTimeChildren, item.Id);
+						System.Diagnostics.Trace.TraceInformation("{0}.InternalCalculateTree: Field:{1} updated with value:{2} for WorkItem:{3}", Constants.TfsRollUpPlugin, updateFieldName, node.TotalUnitOfTimeChildren, item.Id);
 						item.Fields[updateFieldName].Value = node.TotalUnitOfTimeChildren;
 					}
 				}
@@ -250,11 +250,11 @@ namespace TfsRollUp.Core
 			// from an empty error array.
 			if (workItemsToSave == null || workItemsToSave.Length == 0)
 			{
-				System.Diagnostics.Trace.TraceInformation("{0}.SaveTree: No changes to save", "Alm.TfsRollUpPlugin");
+				System.Diagnostics.Trace.TraceInformation("{0}.SaveTree: No changes to save", Constants.TfsRollUpPlugin);
 				return null;
 			}
 
-			System.Diagnostics.Trace.TraceInformation("{0}.SaveTree: {1} dirty workitems found", "Alm.TfsRollUpPlugin", workItemsToSave.Length);
+			System.Diagnostics.Trace.TraceInformation("{0}.SaveTree: {1} dirty workitems found", Constants.TfsRollUpPlugin, workItemsToSave.Length);
 
 			//Save all changes in one single batch.
 			var result = workItem.Store.BatchSave(workItemsToSave);
@@ -268,7 +268,7 @@ namespace TfsRollUp.Core
 
 			// Only fields with the roll-up prefix name a calculation. The prefix is stripped to
 			// get the source field.
-			var rollUpFieldNames = from p in fieldList where p.StartsWith("Alm.RollUp.") select p.Substring("Alm.RollUp.".Length); ;
+			var rollUpFieldNames = from p in fieldList where p.StartsWith(Constants.FieldNameTfsRollUpPrefix) select p.Substring(Constants.FieldNameTfsRollUpPrefix.Length);
 
 			// Tree returns null when no root is found, and this line would then throw.
 			var root = tree[0];

@@ -56,13 +56,13 @@ namespace TfsRollUp.Core
 				if (IsTfsRollUpField(fd) && !fieldList.Contains(fd.ReferenceName))
 				{
 					fieldList.Add(fd.ReferenceName);
-					TeamFoundationTrace.Verbose("{0}.AddFields: Field {1} added as TfsRollUpField", "Alm.TfsRollUpPlugin", fd.ReferenceName);
+					TeamFoundationTrace.Verbose("{0}.AddFields: Field {1} added as TfsRollUpField", Constants.TfsRollUpPlugin, fd.ReferenceName);
 
 					// The source field name, found by stripping the prefix, is listed next to its
 					// roll-up field. CalculateTree later keeps only the prefixed names.
-					var rollUpFieldName = fd.ReferenceName.Substring("Alm.RollUp.".Length);
+					var rollUpFieldName = fd.ReferenceName.Substring(Constants.FieldNameTfsRollUpPrefix.Length);
 					fieldList.Add(rollUpFieldName);
-					TeamFoundationTrace.Verbose("{0}.AddFields: Field {1} added as TfsRollUpField", "Alm.TfsRollUpPlugin", rollUpFieldName);
+					TeamFoundationTrace.Verbose("{0}.AddFields: Field {1} added as TfsRollUpField", Constants.TfsRollUpPlugin, rollUpFieldName);
 				}
 			}
 		}
@@ -75,7 +75,7 @@ namespace TfsRollUp.Core
 			}
 			// A field is enabled only if it is a double, has the prefix, and its help text
 			// contains "(Enabled)". A field without help text is not enabled.
-			return fieldDefinition.FieldType == FieldType.Double && fieldDefinition.ReferenceName.StartsWith("Alm.RollUp.") && fieldDefinition.HelpText != null && fieldDefinition.HelpText.Contains("(Enabled)");
+			return fieldDefinition.FieldType == FieldType.Double && fieldDefinition.ReferenceName.StartsWith(Constants.FieldNameTfsRollUpPrefix) && fieldDefinition.HelpText != null && fieldDefinition.HelpText.Contains(Constants.EnabledText);
 		}
 
 		bool HasWorkItemType(string teamProjectName, string workItemTypeName)
