@@ -27,8 +27,7 @@ namespace TfsRollUp.Core
         public int MonitorWorkItem(int workItemId, bool enable)
         {
             Microsoft.TeamFoundation.TeamFoundationTrace.Info("{0}.MonitorWorkItem: Monitoring workitem:{1}:{2}", Constants.TfsRollUpPlugin, workItemId, enable);
-            var numberOfItems = _service.Settings.AddWorkItemToMonitorList(workItemId, enable);
-            return numberOfItems;
+            return _service.Settings.AddWorkItemToMonitorList(workItemId, enable);
         }
     }
 

@@ -58,7 +58,7 @@ namespace TfsRollUp.Core
                 {
                     // Only the first root returned by Root is queued. An item under several roots
                     // updates only that one tree.
-                    rollUpService.WorkItemRootQueue.Add(new Tuple<Uri, int>(store.TeamProjectCollection.Uri, (workItem.Root(fieldList))[0].Id));
+                    rollUpService.WorkItemRootQueue.Add(new Tuple<Uri, int>(store.TeamProjectCollection.Uri, workItem.Root(fieldList)[0].Id));
                 }
                 else
                 {

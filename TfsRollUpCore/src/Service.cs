@@ -245,7 +245,7 @@ namespace TfsRollUp.Core
                 {
                     if (_receiver != null)
                     {
-                        ((IDisposable)_receiver).Dispose();
+                        _receiver.Dispose();
                         _receiver = null;
                     }
                     if (_store != null)

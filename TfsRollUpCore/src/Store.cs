@@ -67,8 +67,7 @@ namespace TfsRollUp.Core
             var locationService = requestContext.GetService<TeamFoundationLocationService>();
 
             // Collection Uri, formed as the server access point plus "/" plus the host name.
-            var uri = new Uri(locationService.ServerAccessMapping.AccessPoint + "/" + requestContext.ServiceHost.Name);
-            return uri;
+            return new Uri(locationService.ServerAccessMapping.AccessPoint + "/" + requestContext.ServiceHost.Name);
         }
     }
 

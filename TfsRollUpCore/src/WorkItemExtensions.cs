@@ -55,15 +55,15 @@ namespace TfsRollUp.Core
 				if (item.Fields.Contains(fieldName))
 				{
 					// An empty value counts as 0; the cast throws only for a non-double value.
-					var funcTime = (double)(item.Fields[fieldName].Value ?? (double)0);
+					var funcTime = (double)(item.Fields[fieldName].Value ?? 0.0);
 					// The node is not used here; the constructor is expected to attach it to
 					// parentNode and to rootNode.AllNodes.
-					var childNode = new WorkItemNode(parentNode, children[i].TargetId, funcTime);
+					new WorkItemNode(parentNode, children[i].TargetId, funcTime);
 				}
 				else
 				{
 					System.Diagnostics.Trace.TraceInformation("{0}.InternalCalculateTree: Workitem id:{1} does not contain the field:'{2}'", Constants.TfsRollUpPlugin, item.Id, fieldName);
-					var childNode = new WorkItemNode(parentNode, children[i].TargetId, 0.0);
+					new WorkItemNode(parentNode, children[i].TargetId, 0.0);
 				}
 
 			}
@@ -82,7 +82,7 @@ namespace TfsRollUp.Core
 			{
 				if (item.Fields.Contains(updateFieldName))
 				{
-					double oldValue = (double)(item.Fields[updateFieldName].Value ?? (double)0);
+					double oldValue = (double)(item.Fields[updateFieldName].Value ?? 0.0);
 					var node = rootNode.AllNodes[item.Id];
 					// A difference of 0.01 or less counts as equal, so float noise does not mark
 					// the item dirty and cause a save.
@@ -257,9 +257,7 @@ namespace TfsRollUp.Core
 			System.Diagnostics.Trace.TraceInformation("{0}.SaveTree: {1} dirty workitems found", Constants.TfsRollUpPlugin, workItemsToSave.Length);
 
 			//Save all changes in one single batch.
-			var result = workItem.Store.BatchSave(workItemsToSave);
-
-			return result;
+			return workItem.Store.BatchSave(workItemsToSave);
 		}
 
 		internal static ReadOnlyCollection<WorkItem> CalculateTree(this WorkItem workItem, string[] fieldList, Settings settings)
