@@ -55,10 +55,10 @@ namespace TfsRollUp.Core
 				if (item.Fields.Contains(fieldName))
 				{
 					// An empty value counts as 0; the cast throws only for a non-double value.
-					var funcTime = (double)(item.Fields[fieldName].Value ?? 0.0);
+					var unitOfTime = (double)(item.Fields[fieldName].Value ?? 0.0);
 					// The node is not used here; the constructor is expected to attach it to
 					// parentNode and to rootNode.AllNodes.
-					new WorkItemNode(parentNode, children[i].TargetId, funcTime);
+					new WorkItemNode(parentNode, children[i].TargetId, unitOfTime);
 				}
 				else
 				{
@@ -145,7 +145,7 @@ namespace TfsRollUp.Core
 			}
 
 
-			var link = workItem;
+			var currentItem = workItem;
 
 			var selectWiql = GetSelectWiql(fieldList);
 
@@ -155,7 +155,7 @@ namespace TfsRollUp.Core
 			while (hasParent == true)
 			{//To be able to break out of the loop manually...
 				hasParent = false;
-				foreach (WorkItemLink linkItem in link.WorkItemLinks)
+				foreach (WorkItemLink linkItem in currentItem.WorkItemLinks)
 				{
 					if (linkItem.LinkTypeEnd.LinkType.IsOneToMany &&
 						linkItem.LinkTypeEnd.LinkType.LinkTopology == WorkItemLinkType.Topology.Tree &&
@@ -166,8 +166,8 @@ namespace TfsRollUp.Core
 						{//This means that there is a many-to-many link defined, we shouldnt go any further in the parent-children chain.
 							break;
 						}
-						link = resultSet[0];
-						root.Add(link);
+						currentItem = resultSet[0];
+						root.Add(currentItem);
 						hasParent = true;
 						break;//We did not expect to have multiple Source-Child links... lets stop looping
 					}
